@@ -1,0 +1,11 @@
+using Microsoft.Maui.Controls;
+
+namespace ScuolaMobile.Components;
+
+public partial class SplashScreen : ContentView
+{
+    public SplashScreen()
+	{
+		InitializeComponent();
+    }
+}
