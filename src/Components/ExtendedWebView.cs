@@ -211,13 +211,11 @@ public partial class ExtendedWebView : WebView
         OnGoBackEnhanced?.Invoke(this, EventArgs.Empty);
     }
 
-#if ANDROID
     public void SetFocus()
     {
         SetAndroidFocus?.Invoke(this, EventArgs.Empty);
         this.Handler?.Invoke("SetAndroidFocus", EventArgs.Empty);
     }
-#endif
 
     [GeneratedRegex("(http[s]?:\\/\\/)([a-zA-Z0-9]*:[a-zA-Z0-9]*@)")]
     public static partial Regex HTTPBasicAuthRegex();

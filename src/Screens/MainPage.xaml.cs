@@ -94,6 +94,7 @@ namespace ScuolaMobile.Screens
             Shell.SetNavBarIsVisible(this, false);
             CrossFirebasePushNotification.Current.NotificationReceived += FirebasePushNotification_NotificationReceived;
             CrossFirebasePushNotification.Current.NotificationOpened += FirebasePushNotification_NotificationOpened;
+            CrossFirebasePushNotification.Current.TokenRefreshed += FirebasePushNotification_TokenRefreshed;
             var app = Application.Current as App;
             app.ClosedExternalBrowser += CommonExtendedWebView_ClosedExternalBrowser;
 

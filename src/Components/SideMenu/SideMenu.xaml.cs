@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using ScuolaMobile.Extensions;
 using CommunityToolkit.Maui.Behaviors;
-using ScuolaMobile.Components.NotificationToasty;
 using ScuolaMobile.Services;
 using System.ComponentModel;
 

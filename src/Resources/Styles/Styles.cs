@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using ScuolaMobile.Converters;
 using ScuolaMobile.Model;
 
 namespace ScuolaMobile.Resources.Styles;
