@@ -16,6 +16,10 @@ namespace ScuolaMobile.Handlers;
 
 public class ExtendedWebViewHandler : WebViewHandler
 {
+    public ExtendedWebViewHandler() : base(Mapper, CommandMapper)
+    {
+    }
+
     /// <summary>
     /// Configures the native view once it is attached; base must run first so that PlatformView
     /// exists.
@@ -49,9 +53,9 @@ public class ExtendedWebViewHandler : WebViewHandler
 
     /// <summary>
     /// Maps the "SetAndroidFocus" command sent from the cross-platform view to a native focus
-    /// request; the other commands come from ViewCommandMapper.
+    /// request; the other commands, such as EvaluateJavaScriptAsync, come from WebViewHandler.
     /// </summary>
-    public static CommandMapper<ExtendedWebView, ExtendedWebViewHandler> CommandMapper = new(ViewCommandMapper)
+    public static CommandMapper<ExtendedWebView, ExtendedWebViewHandler> CommandMapper = new(WebViewHandler.CommandMapper)
     {
         ["SetAndroidFocus"] = MapSetAndroidFocus
     };

@@ -5,6 +5,7 @@ using Android.Graphics;
 using Android.OS;
 using Android.Provider;
 using Android.Views;
+using ScuolaMobile.Helpers;
 using ScuolaMobile.Interfaces;
 using ScuolaMobile.Model;
 using System;
@@ -152,6 +153,11 @@ public class DeviceInfo : IDeviceInfo
         var context = MainActivity.Instance.ApplicationContext;
         var uniqueId = Settings.Secure.GetString(context.ContentResolver, Settings.Secure.AndroidId);
         return uniqueId;
+    }
+
+    public Task LaunchNativeWebViewAsync(string url)
+    {
+        return Browser.Default.OpenAsync(url, BrowserLaunchMode.SystemPreferred);
     }
 
     public event EventHandler<EventArgs> NativeWebViewClosed;

@@ -1,0 +1,9 @@
+namespace ScuolaMobile.Helpers;
+
+public static class Utils
+{
+    public static double PixelsToDp(int pixels)
+    {
+        return pixels / DeviceDisplay.Current.MainDisplayInfo.Density;
+    }
+}
