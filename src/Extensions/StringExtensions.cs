@@ -29,7 +29,7 @@ public static class StringExtensions
             return null;
         // A tag needs a non-space character right after "<", so text like "a < b" is kept.
         // Leftover runs of whitespace are then collapsed to one space.
-        return Regex.Replace(input, @"<[^\s]{1,}.*?>", string.Empty)
+        return Regex.Replace(input, @"<[^\s>]{1,}.*?>", string.Empty)
             .RemoveDoubleWhiteSpace();
     }
 

@@ -54,6 +54,12 @@ sealed class Running
         Assert.DoesNotContain(line, Lines);
     }
 
+    public void ShowControls()
+    {
+        Command("enableControls:true");
+        Shows("menu button: shown menu_icon");
+    }
+
     /// <summary>Shows the controls and waits for the splash to fade and rotation to be enabled.</summary>
     public void EnableControls()
     {
