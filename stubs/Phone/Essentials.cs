@@ -138,7 +138,7 @@ sealed class PhoneApps(Action<string> report) : IBrowser, IEmail, IPhoneDialer, 
     public void Announce(string text) => report($"reader: {text}");
 }
 
-#pragma warning disable CS0618 // FontSize="Large" still goes through the named size service
+#pragma warning disable CS0612 // FontSize="Large" still goes through the named size service
 sealed class FontSizes : IFontNamedSizeService
 {
     public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
@@ -150,7 +150,7 @@ sealed class FontSizes : IFontNamedSizeService
         _ => 16,
     };
 }
-#pragma warning restore CS0618
+#pragma warning restore CS0612
 
 /// <summary>The app's own device service: insets, status bar, rotation lock, device id and push token.</summary>
 sealed class PhoneDevice(PhoneDisplay display, string storage, Action<string> report) : ScuolaMobile.Interfaces.IDeviceInfo

@@ -21,7 +21,6 @@ public sealed class Phone
     // MAUI's platform layer fires a tap through this internal method, and so does the phone.
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-    readonly string storage;
     readonly PhoneDisplay display = new();
     readonly PhoneConnectivity connectivity = new();
     readonly PhoneDevice device;
@@ -37,7 +36,6 @@ public sealed class Phone
 
     Phone(string storage, DevicePlatform platform, MauiAppBuilder builder)
     {
-        this.storage = storage;
         device = new PhoneDevice(display, storage, Report);
         apps = new PhoneApps(Report);
         MainLoop.Instance.Crashed += e => Report($"crash: {e}");
@@ -61,9 +59,9 @@ public sealed class Phone
             handlers.AddHandler<Application, PhoneElementHandler>();
             handlers.AddHandler<Window, PhoneElementHandler>();
         });
-#pragma warning disable CS0618
+#pragma warning disable CS0612
         DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
-#pragma warning restore CS0618
+#pragma warning restore CS0612
         DependencyService.RegisterSingleton<ScuolaMobile.Interfaces.IDeviceInfo>(device);
         CrossFirebasePushNotification.Current = push;
     }
