@@ -13,7 +13,7 @@ public class NavigationTests
         app.Phone.Tap("BackButton");
         app.Phone.Tap("BackButton");
         app.Reports("page <- window.mauiBack()");
-        app.NeverReports("unused", 300);
+        Thread.Sleep(300);
         Assert.Single(app.Lines, line => line == "page <- window.mauiBack()");
     }
 

@@ -122,7 +122,7 @@ public class PageTests
         app.Phone.Resume();
         app.Phone.Resume();
         app.Reports("page <- window.pausePollingBollettini('False')");
-        app.NeverReports("unused", 300);
+        Thread.Sleep(300);
         Assert.Single(app.Lines, line => line == "page <- window.pausePollingBollettini('False')");
         app.Shows("page: https://school-portal.example/");
 

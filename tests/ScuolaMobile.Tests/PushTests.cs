@@ -37,7 +37,7 @@ public class PushTests
         app.Reports("page <- window.pushNotificationNavigate(\"comunicazione\", \"8\", \"\")");
         app.Shows("tab: 4", "title: Comunicazioni");
         app.Command("checkIfOpenedNotificationExists");
-        app.NeverReports("unused", 300);
+        Thread.Sleep(300);
         Assert.Single(app.Lines, line => line.StartsWith("page <- window.pushNotificationNavigate"));
     }
 
