@@ -160,6 +160,8 @@ public sealed class Phone
 
     SideMenu? Menu => Find<SideMenu>(Main, _ => true);
 
+    static ExtendedWebView? WebViewOf(Page? page) => page == null ? null : Find<ExtendedWebView>(page, _ => true);
+
     static T? Find<T>(Element root, Func<T, bool> match) where T : class =>
         ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>().FirstOrDefault(match);
 
@@ -170,7 +172,7 @@ public sealed class Phone
     /// <summary>The main web view, or the open modal's, goes to the address.</summary>
     public void Navigate(string url, bool inModal = false) => Run(() =>
     {
-        var webView = inModal ? (Modal == null ? null : Find<ExtendedWebView>(Modal, _ => true)) : Find<ExtendedWebView>(Main, _ => true);
+        var webView = WebViewOf(inModal ? Modal : Main);
         if (webView == null)
         {
             Report($"navigate: no {(inModal ? "modal" : "page")} is open");
@@ -262,7 +264,7 @@ public sealed class Phone
             var menuWrapper = Main.FindByName<VisualElement>("OpenMenuWrapper");
             var banner = Main.FindByName<VisualElement>("NotificationElement");
             var dontShow = Main.FindByName<Image>("NotificationDontShow");
-            var webView = Find<ExtendedWebView>(Main, _ => true);
+            var webView = WebViewOf(Main);
             lines.Add($"title: {Main.currentTabTitle}");
             lines.Add($"logo: {Shown("TopLogo")}");
             lines.Add($"title bar: {Shown("TopTitle")}");
@@ -285,7 +287,7 @@ public sealed class Phone
             lines.Add($"banner: {(banner.IsVisible && banner.TranslationY >= 0 ? "shown" : "hidden")}");
             lines.Add($"banner text: {Main.FindByName<Label>("NotificationText").Text.ReplaceLineEndings(" / ")}");
             lines.Add($"don't show again: {(dontShow.IsVisible ? Icon("NotificationDontShow") : "hidden")}");
-            lines.Add($"modal: {(Modal == null ? "none" : addresses.GetValueOrDefault(Find<ExtendedWebView>(Modal, _ => true)!))}");
+            lines.Add($"modal: {(Modal == null ? "none" : addresses.GetValueOrDefault(WebViewOf(Modal)!))}");
             lines.Add($"page: {(webView == null ? "none" : addresses.GetValueOrDefault(webView))}");
             lines.Add($"orientation: {display.MainDisplayInfo.Orientation}");
         });

@@ -29,9 +29,7 @@ sealed class Running
     public void Page(string url) => Phone.Navigate(url);
 
     /// <summary>The web app asks for these commands, written as it writes them.</summary>
-    public void Command(string commands) => Phone.Navigate(ExtendedWebViewCommandPrefix + commands);
-
-    const string ExtendedWebViewCommandPrefix = Components.ExtendedWebView.COMMAND_PREFIX;
+    public void Command(string commands) => Phone.Navigate(Components.ExtendedWebView.COMMAND_PREFIX + commands);
 
     /// <summary>Waits until the phone has reported the line.</summary>
     public void Reports(string line, int milliseconds = 3000) =>
