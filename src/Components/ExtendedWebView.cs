@@ -74,11 +74,12 @@ public partial class ExtendedWebView : WebView
                     {
                         if (Email.Default.IsComposeSupported)
                         {
-                            var mail = builder.Uri.ToString().Replace("mailto:", string.Empty);
+                            var mail = builder.Uri.ToString().Replace("mailto:", string.Empty).Split('?')[0];
+                            var query = System.Web.HttpUtility.ParseQueryString(builder.Query);
                             var message = new EmailMessage
                             {
-                                Subject = "Test",
-                                Body = "Test",
+                                Subject = query["subject"],
+                                Body = query["body"],
                                 To = new List<string> { mail }
                             };
                             await Email.Default.ComposeAsync(message);

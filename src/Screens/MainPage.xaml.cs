@@ -586,7 +586,7 @@ namespace ScuolaMobile.Screens
                             break;
                         case "pageChanged":
                             var currentUrl = command.Params[0].ToString()!;
-                            this.ChangeTabSelected(currentUrl);
+                            MainThread.BeginInvokeOnMainThread(() => this.ChangeTabSelected(currentUrl));
                             this.CheckIfBackShouldAppear(currentUrl);
                             break;
                         // This handles a push notification that was opened before the page was
@@ -1069,15 +1069,17 @@ namespace ScuolaMobile.Screens
         {
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                if(e.Data["key"] != null)
+                if(e.Data.TryGetValue("key", out var keyValue) && keyValue != null)
                 {
                     // The event is stored so that a tap on the in-app banner can navigate to it. A
                     // notification without a key clears any earlier stored event.
+                    e.Data.TryGetValue("tipo_evento", out var eventValue);
+                    e.Data.TryGetValue("colore_evento", out var colorValue);
                     this.openedPushNotification = new PushNotificationEvent()
                     {
-                        tipo_evento = e.Data["tipo_evento"].ToString(),
-                        colore_evento = e.Data["colore_evento"].ToString(),
-                        key = e.Data["key"].ToString()
+                        tipo_evento = eventValue?.ToString(),
+                        colore_evento = colorValue?.ToString(),
+                        key = keyValue.ToString()
                     };
                 }
                 else
@@ -1101,8 +1103,8 @@ namespace ScuolaMobile.Screens
                         // newlines and braces are stripped and the last character is dropped, it
                         // is split into key=value pairs on ';'. For example, "tipo_evento =
                         // bollettino; key = 7;" becomes a dictionary with two entries. A pair
-                        // without '=', a repeated key or a missing field throws. The catch
-                        // swallows it and leaves openedPushNotification as it was.
+                        // without '=', a repeated key or a missing field throws, and the catch
+                        // clears any earlier stored event.
                         element = element.ToString().Replace("\"", "").Replace("\n", "").Replace("{", "").Replace("}", "").Trim();
                         element = element.ToString()!.Remove(element.ToString().Length - 1);
                         var data = element.ToString().Split(';').Select(x => x.Split('=')).ToDictionary(x => x[0].Trim(), x => x[1].Trim());
@@ -1114,7 +1116,10 @@ namespace ScuolaMobile.Screens
                             key = data["key"]
                         };
                     }
-                    catch { }
+                    catch
+                    {
+                        this.openedPushNotification = null;
+                    }
                 }
                 else
                 {
@@ -1154,7 +1159,7 @@ namespace ScuolaMobile.Screens
                     {
                         // This uses the same parsing as for received notifications, but here a
                         // missing field becomes an empty string. Only malformed pairs or repeated
-                        // keys leave the stored event unchanged.
+                        // keys throw, and the catch clears the stored event.
                         element = element.ToString().Replace("\"", "").Replace("\n", "").Replace("{", "").Replace("}", "").Trim();
                         element = element.ToString()!.Remove(element.ToString().Length - 1);
                         var data = element.ToString().Split(';').Select(x => x.Split('=')).ToDictionary(x => x[0].Trim(), x => x[1].Trim());
@@ -1170,7 +1175,10 @@ namespace ScuolaMobile.Screens
                             key = typeValue ?? ""
                         };
                     }
-                    catch { }
+                    catch
+                    {
+                        this.openedPushNotification = null;
+                    }
                 }
                 else
                 {
@@ -1295,9 +1303,13 @@ namespace ScuolaMobile.Screens
 
                 // Find returns the first entry that is a prefix of the path, so list order decides
                 // between overlapping names. For example, "/pagamenti/dettaglio?id=3#top" becomes
-                // "pagamenti/dettaglio", which matches "pagamenti" and selects tab 3.
+                // "pagamenti/dettaglio", which matches "pagamenti" and selects tab 3. A path that
+                // matches no entry leaves the selected tab as it is.
                 toChangeTabID = navigationUrls.IndexOf(navigationUrls.Find(currentUrl.StartsWith)!);
-                indirectTabClick(toChangeTabID);
+                if (toChangeTabID != -1)
+                {
+                    indirectTabClick(toChangeTabID);
+                }
             }
             else
             {

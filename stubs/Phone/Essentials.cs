@@ -127,7 +127,7 @@ sealed class PhoneApps(Action<string> report) : IBrowser, IEmail, IPhoneDialer, 
 
     public Task ComposeAsync(EmailMessage? message)
     {
-        report($"email: to {string.Join(", ", message?.To ?? [])}, subject {message?.Subject}");
+        report($"email: to {string.Join(", ", message?.To ?? [])}, subject {message?.Subject}, body {message?.Body}");
         return Task.CompletedTask;
     }
 

@@ -136,6 +136,11 @@ public sealed class Phone
                 addresses[webView] = (webView.Source as UrlWebViewSource)?.Url;
                 ((IWebViewController)webView).EvaluateJavaScriptRequested += script =>
                 {
+                    if (MainLoop.Instance.IsDispatchRequired)
+                    {
+                        // Android's WebView refuses a call from any thread but the one that made it.
+                        throw new InvalidOperationException("A WebView method was called off the main thread");
+                    }
                     Report($"{(PageOf(webView) == window.Page ? "page" : "modal")} <- {script}");
                     return Task.FromResult("null");
                 };

@@ -10,6 +10,7 @@ public class NavigationTests
         var app = new Running();
         app.Command("pageChanged:/pagamenti/dettaglio?id=3#sopra");
         app.Shows("tab: 3", "title: Pagamenti", "back button: shown");
+        app.Reports("page <- window.goto(\"pagamenti\")");
         app.Phone.Tap("BackButton");
         app.Phone.Tap("BackButton");
         app.Reports("page <- window.mauiBack()");
@@ -18,11 +19,13 @@ public class NavigationTests
     }
 
     [Fact]
-    public void PageChanged_on_a_first_level_or_root_path_hides_back()
+    public void PageChanged_on_a_first_level_or_root_path_hides_back_and_a_path_of_no_tab_keeps_the_tab()
     {
         var app = new Running();
         app.Command("pageChanged:/calendario?mese=3");
         app.Shows("tab: 2", "title: Calendario", "back button: hidden");
+        app.Command("pageChanged:/profilo/dati");
+        app.Shows("tab: 2", "title: Calendario", "back button: shown");
         app.Command("pageChanged:/");
         app.Shows("tab: 0", "title: Pasto del giorno", "back button: hidden");
         app.Phone.Tap("BackButton");

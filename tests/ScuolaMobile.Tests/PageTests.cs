@@ -128,9 +128,9 @@ public class PageTests
 
         app.Command("openModalView:M|https://login.example/");
         app.Shows("modal: https://login.example/");
-        app.Phone.Navigate("mailto:segreteria@scuola.example", inModal: true);
+        app.Phone.Navigate("mailto:segreteria@scuola.example?subject=Iscrizione&body=Buongiorno", inModal: true);
         app.Phone.Navigate("tel:0612345", inModal: true);
-        app.Reports("email: to segreteria@scuola.example, subject Test");
+        app.Reports("email: to segreteria@scuola.example, subject Iscrizione, body Buongiorno");
         app.Reports("dialer: 0612345");
         app.Shows("modal: https://login.example/");
     }

@@ -26,6 +26,12 @@ public class PushTests
         app.Phone.Tap("NotificationElement");
         app.Reports("page <- window.pushNotificationNavigate(\"bollettino\", \"7\", \"#ff0000\")");
         app.Shows("tab: 3", "title: Pagamenti");
+
+        app.Phone.Push("""{"title":"Avviso","body":"Senza evento"}""");
+        app.Shows("banner: shown", "banner text: Avviso / Senza evento");
+        app.Phone.Tap("NotificationElement");
+        app.Shows("banner: hidden");
+        Assert.Single(app.Lines, line => line.StartsWith("page <- window.pushNotificationNavigate"));
     }
 
     [Fact]
