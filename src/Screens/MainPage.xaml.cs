@@ -904,15 +904,15 @@ namespace ScuolaMobile.Screens
 
                         // Any earlier photo for this child is deleted first, so at most one file
                         // per child id remains.
-                        var fileExtensions = GetAllChildImages();
-                        foreach (var ext in fileExtensions)
+                        var childImages = GetAllChildImages();
+                        foreach (var imagePath in childImages)
                         {
                             // The id is the text between the first '[' and the following ']' of
                             // the file path, so "[12]_photo.jpg" gives "12".
-                            var testId = Regex.Match(ext, @"(?<=\[)(.*?)(?=\])").Value;
+                            var testId = Regex.Match(imagePath, @"(?<=\[)(.*?)(?=\])").Value;
                             if (testId == childId)
                             {
-                                File.Delete(ext);
+                                File.Delete(imagePath);
                             }
                         }
 
@@ -953,13 +953,13 @@ namespace ScuolaMobile.Screens
         private void DeleteChildImage(string childId)
         {
 
-            var fileExtensions = GetAllChildImages();
-            foreach (var ext in fileExtensions)
+            var childImages = GetAllChildImages();
+            foreach (var imagePath in childImages)
             {
-                var testId = Regex.Match(ext, @"(?<=\[)(.*?)(?=\])").Value;
+                var testId = Regex.Match(imagePath, @"(?<=\[)(.*?)(?=\])").Value;
                 if (testId == childId)
                 {
-                    File.Delete(ext);
+                    File.Delete(imagePath);
                 }
             }
         }
@@ -1239,15 +1239,15 @@ namespace ScuolaMobile.Screens
         /// </summary>
         public void sendImagesFirstTime()
         {
-            var fileExtensions = GetAllChildImages();
+            var childImages = GetAllChildImages();
             string childrenObjects = "";
-            foreach (var ext in fileExtensions)
+            foreach (var imagePath in childImages)
             {
-                var id = Regex.Match(ext, @"(?<=\[)(.*?)(?=\])").Value;
+                var id = Regex.Match(imagePath, @"(?<=\[)(.*?)(?=\])").Value;
 
                 if (id != "")
                 {
-                    var base64String = ConvertImageToBase64(ext);
+                    var base64String = ConvertImageToBase64(imagePath);
 
                     childrenObjects += "{childId: " + id + ", base64Data: '" + base64String + "'},";
                 }
@@ -1257,14 +1257,14 @@ namespace ScuolaMobile.Screens
             CommonExtendedWebView.EvaluateJavaScriptAsync(script);
         }
 
-        public string ConvertImageToBase64(string url)
+        public string ConvertImageToBase64(string imagePath)
         {
             // Read the file and convert it to Byte Array
-            using (FileStream FileStream = File.OpenRead(url))
+            using (FileStream fileStream = File.OpenRead(imagePath))
             {
-                using (BinaryReader br = new BinaryReader(FileStream))
+                using (BinaryReader br = new BinaryReader(fileStream))
                 {
-                    Byte[] bytes = br.ReadBytes((Int32)FileStream.Length);
+                    Byte[] bytes = br.ReadBytes((Int32)fileStream.Length);
 
                     // Convert Byte[] to Base64 String
                     string base64String = Convert.ToBase64String(bytes);
@@ -1279,16 +1279,16 @@ namespace ScuolaMobile.Screens
         /// </summary>
         public string[] GetAllChildImages()
         {
-            var fileExtensions = new List<string>();
+            var childImages = new List<string>();
             string[] allowedFileExtensions = { "jpg", "jpeg", "png" };
             SearchOption searchOption = SearchOption.TopDirectoryOnly;
 
             foreach (string fileExtension in allowedFileExtensions)
             {
-                fileExtensions.AddRange(Directory.GetFiles(FileSystem.Current.AppDataDirectory, string.Format("*.{0}", fileExtension), searchOption));
+                childImages.AddRange(Directory.GetFiles(FileSystem.Current.AppDataDirectory, string.Format("*.{0}", fileExtension), searchOption));
             }
 
-            return fileExtensions.ToArray();
+            return childImages.ToArray();
         }
 
         private void ChangeTabSelected(string currentUrl) {
