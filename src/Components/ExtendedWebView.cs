@@ -183,8 +183,7 @@ public partial class ExtendedWebView : WebView
                     if (!string.IsNullOrEmpty(valuesString))
                     {
                         // Sulla base della stringa ritorniamo la matrice di parametri
-                        var s = valuesString.Split('|');
-                        values = s;
+                        values = valuesString.Split('|');
                     }
 
                     cmdPar.Command = command;

@@ -8,8 +8,6 @@ public static class AnimationsExtensions
     /// </summary>
     public static async Task ToggleViews(View viewToHide, View viewToShow, uint duration = 200)
     {
-        TaskCompletionSource<bool> toggleTask = new();
-
         viewToShow.CancelAnimations();
         viewToHide.CancelAnimations();
 
@@ -24,8 +22,6 @@ public static class AnimationsExtensions
         viewToShow.IsVisible = true;
 
         await viewToShow.FadeTo(1, duration, Easing.SinIn);
-        toggleTask.SetResult(true);
-        await toggleTask.Task;
     }
 
     /// <summary>
@@ -33,23 +29,17 @@ public static class AnimationsExtensions
     /// </summary>
     public static async Task FadeIn(this View view, uint duration = 200)
     {
-        TaskCompletionSource<bool> fadeInTask = new();
         view.Opacity = 0;
         view.IsVisible = true;
         await view.FadeTo(1, duration, Easing.SinIn);
-        fadeInTask.SetResult(true);
-        await fadeInTask.Task;
     }
 
     public static async Task FadeOut(this View view, uint duration = 200)
     {
-        TaskCompletionSource<bool> fadeOutTask = new();
         await view.FadeTo(0, duration, Easing.SinOut);
 
         // Hidden only after the fade finishes, so the view no longer takes part in layout or
         // touches.
         view.IsVisible = false;
-        fadeOutTask.SetResult(true);
-        await fadeOutTask.Task;
     }
 }

@@ -240,7 +240,7 @@ namespace ScuolaMobile.Screens
             DeviceDisplay.Current.MainDisplayInfoChanged += DisplayChanged;
             // baseUrl must be set before CreateWebView's posted block runs, because that block
             // reads it for BaseUrl and Source.
-            baseUrl = "https://school-portal.example/";
+            baseUrl = Constants.BASE_URL;
             CreateWebView();
             
             // The banner is parked a full page height above the top, so it stays hidden until
@@ -289,7 +289,7 @@ namespace ScuolaMobile.Screens
             bool answer = await this.DisplayAlert("Logout", "Sei sicuro di voler effettuare il logout?", "Si", "Annulla");
             if (answer)
             {
-                this.baseUrl = "https://school-portal.example/";
+                this.baseUrl = Constants.BASE_URL;
                 CommonExtendedWebView?.EvaluateJavaScriptAsync("window.resetApp(\"" + baseUrl + "\")");
             }
         }
@@ -1267,8 +1267,7 @@ namespace ScuolaMobile.Screens
                     Byte[] bytes = br.ReadBytes((Int32)fileStream.Length);
 
                     // Convert Byte[] to Base64 String
-                    string base64String = Convert.ToBase64String(bytes);
-                    return base64String;
+                    return Convert.ToBase64String(bytes);
                 }
             }
         }
