@@ -1135,7 +1135,7 @@ namespace ScuolaMobile.Screens
         {
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                if (e.Data.TryGetValue("key", out var typeValue))
+                if (e.Data.TryGetValue("key", out var keyValue))
                 {
                     e.Data.TryGetValue("tipo_evento", out var eventValue);
                     e.Data.TryGetValue("colore_evento", out var colorValue);
@@ -1143,7 +1143,7 @@ namespace ScuolaMobile.Screens
                     {
                         tipo_evento = eventValue != null ? eventValue.ToString() : "",
                         colore_evento = colorValue != null ? colorValue.ToString() : "",
-                        key = typeValue.ToString()
+                        key = keyValue.ToString()
                     };
                 }
                 else
@@ -1166,13 +1166,13 @@ namespace ScuolaMobile.Screens
 
                         data.TryGetValue("tipo_evento", out var eventValue);
                         data.TryGetValue("colore_evento", out var colorValue);
-                        data.TryGetValue("key", out var typeValue);
+                        data.TryGetValue("key", out var keyValue);
                         
                         this.openedPushNotification = new PushNotificationEvent
                         {
                             tipo_evento = eventValue ?? "",
                             colore_evento = colorValue ?? "",
-                            key = typeValue ?? ""
+                            key = keyValue ?? ""
                         };
                     }
                     catch
